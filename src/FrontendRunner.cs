@@ -1,10 +1,14 @@
 using System;
 using System.Threading;
 using System.Reflection;
+using System.Runtime.Remoting;
+using Codice.CM.Server;
 using log4net;
 
 namespace Codice.Frontend
 {
+  delegate void FrontendRunnerHandler(PlasticFrontend frontend);
+
   /// <summary>
   /// Starts the frontend services through the supplied handler and stops every backend worker on
   /// clean-up.

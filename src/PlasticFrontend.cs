@@ -68,7 +68,7 @@ namespace Codice.Frontend
         PlasticBackendServers.DontSpawn = true;
 
       if (sargs.Exists("--frontend-logconf"))
-        LoggerSetup.ConfigureLogging(sargs.GetArgumentValue("--logconf"));
+        LoggerSetup.ConfigureLogging(sargs.GetArgumentValue("--frontend-logconf"));
       else
         LoggerSetup.ConfigureLogging(null);
 
@@ -225,7 +225,21 @@ namespace Codice.Frontend
 
     internal static void PrintUsage()
     {
-      Console.WriteLine("Write some help text!!");
+      Console.WriteLine("Usage: plasticfrontend.exe [options]");
+      Console.WriteLine("  --help                          show this help");
+      Console.WriteLine("  --installservice                install the Windows service");
+      Console.WriteLine("  --uninstallservice              uninstall the Windows service");
+      Console.WriteLine("  --service                       run as a Windows service");
+      Console.WriteLine("  --daemon                        run as a Unix daemon");
+      Console.WriteLine("  --configfile FILE               server settings (server.conf)");
+      Console.WriteLine("  --remotingfile FILE             ports (remoting.conf)");
+      Console.WriteLine("  --port PORT                     port for clients");
+      Console.WriteLine("  --frontendport PORT             port for backend registration");
+      Console.WriteLine("  --frontend-logconf FILE         log4net settings (frontend.log.conf)");
+      Console.WriteLine("  --frontend-exec-dir DIR         folder of the backend executable");
+      Console.WriteLine("  --frontend-exec-filename FILE   backend executable (plasticd)");
+      Console.WriteLine("  --frontend-exec-runtime CMD     runtime that starts the backend");
+      Console.WriteLine("  --frontend-dontspawn            never start backends");
     }
 
     void SetConfigurationFiles(string remotingFile, string serverConfigFile)

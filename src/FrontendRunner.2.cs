@@ -1,7 +1,0 @@
-using System.Runtime.Remoting;
-using Codice.CM.Server;
-
-namespace Codice.Frontend
-{
-  delegate void FrontendRunnerHandler(PlasticFrontend frontend);
-}

@@ -1,0 +1,7 @@
+namespace Codice.CM.SocketPass
+{
+  public interface IPlasticFrontendServer
+  {
+    void Register(PlasticSocketPassServerInfo data);
+  }
+}
