@@ -43,11 +43,7 @@ namespace Codice.Frontend.Tests
     [Fact]
     public void UnconfiguredServerOnlySaysSo()
     {
-      string serverConf = Path.GetTempFileName();
-      File.WriteAllText(serverConf, "<ServerConfig><Language>en</Language></ServerConfig>");
-      ConfigFiles configFiles = new ConfigFiles();
-      configFiles.ServerConfigFile = serverConf;
-      ServerConf.SetConfigFiles(configFiles);
+      TestFrontend.UseServerConf("<ServerConfig><Language>en</Language></ServerConfig>");
       Console.SetOut(mOutput);
 
       TestFrontend.Call(new PlasticFrontend(), "LaunchConsole", new FrontendRunner(null, null));

@@ -29,11 +29,7 @@ namespace Codice.Frontend.Tests
     [Fact]
     public void UnconfiguredServiceIsNotLaunched()
     {
-      string serverConf = Path.GetTempFileName();
-      File.WriteAllText(serverConf, "<ServerConfig><Users>name</Users></ServerConfig>");
-      ConfigFiles configFiles = new ConfigFiles();
-      configFiles.ServerConfigFile = serverConf;
-      ServerConf.SetConfigFiles(configFiles);
+      TestFrontend.UseServerConf("<ServerConfig><Users>name</Users></ServerConfig>");
       StringWriter output = new StringWriter();
       Console.SetOut(output);
 

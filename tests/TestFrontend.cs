@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 
+using Codice.CM.ConfigureHelper;
 using Codice.CM.Server;
 using Xunit;
 
@@ -57,6 +58,7 @@ namespace Codice.Frontend.Tests
     internal string Ask(string line)
     {
       TcpClient client = new TcpClient();
+      client.ReceiveTimeout = 30000;
       WaitFor(() => Connects(client));
 
       using (client)
@@ -73,6 +75,14 @@ namespace Codice.Frontend.Tests
     {
       return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Static
         | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args);
+    }
+
+    internal static void UseServerConf(string content)
+    {
+      ConfigFiles configFiles = new ConfigFiles();
+      configFiles.ServerConfigFile = Path.GetTempFileName();
+      File.WriteAllText(configFiles.ServerConfigFile, content);
+      ServerConf.SetConfigFiles(configFiles);
     }
 
     internal static bool IsPlasticd(int pid)
