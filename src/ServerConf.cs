@@ -49,16 +49,13 @@ namespace Codice.CM.Server
     {
       get
       {
-        return !string.IsNullOrEmpty(GetLanguage())
-          && mServer.ContainsKey("Users") && mServer["Users"] != string.Empty;
+        return !string.IsNullOrEmpty(GetLanguage()) && !string.IsNullOrEmpty(GetValue("Users"));
       }
     }
 
     public string GetLanguage()
     {
-      string language;
-      mServer.TryGetValue("Language", out language);
-      return language;
+      return GetValue("Language");
     }
 
     public long GetBackendMaxMemory()
@@ -84,6 +81,13 @@ namespace Codice.CM.Server
     public int GetFrontendCheckInterval()
     {
       return (int)GetNumber(mServer, "FrontendCheckInterval");
+    }
+
+    string GetValue(string name)
+    {
+      string value;
+      mServer.TryGetValue(name, out value);
+      return value;
     }
 
     static long GetNumber(Dictionary<string, string> values, string name)
