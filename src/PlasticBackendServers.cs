@@ -467,6 +467,7 @@ namespace Codice.Frontend
 
       p.StartInfo.WorkingDirectory = backend_dir;
       p.Start();
+      p.Dispose();
     }
 
     /// <summary>
@@ -486,11 +487,10 @@ namespace Codice.Frontend
       IPlasticBackendServer backend;
       do
       {
+        // Reset before Spawn, so the new backend's registration is not cleared.
+        spawn_event.Reset();
         Spawn();
 
-        // Reset after Spawn, so a registration that arrives before the reset is missed and that
-        // wait runs until the timeout.
-        spawn_event.Reset();
         spawn_event.WaitOne(mSpawnTimeout);
 
         backend = FindReady(out pid);

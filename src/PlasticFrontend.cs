@@ -193,7 +193,7 @@ namespace Codice.Frontend
               break;
           }
         }
-        while (input != string.Empty);
+        while (!string.IsNullOrEmpty(input));
       }
       catch (System.Exception ex)
       {
@@ -278,8 +278,7 @@ namespace Codice.Frontend
       }
       catch (Exception)
       {
-        Console.WriteLine(Localization.GetString("INVALID_PORT_FORMAT"));
-        return -1;
+        throw new CmException("INVALID_PORT_FORMAT");
       }
     }
 

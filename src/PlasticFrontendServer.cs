@@ -18,8 +18,9 @@ namespace Codice.Frontend
 
     public void Register(PlasticSocketPassServerInfo data)
     {
-      if (mReceivedRegister != null)
-        mReceivedRegister(data);
+      ReceivedRegisterHandler handler = mReceivedRegister;
+      if (handler != null)
+        handler(data);
     }
 
     public event ReceivedRegisterHandler ReceivedRegister

@@ -14,7 +14,7 @@ namespace Codice.Frontend.Tests
   public class ConsoleTests
   {
     [Fact]
-    public void ConsoleListsAndChecksBackendsUntilAnEmptyLine()
+    public void ConsoleListsAndChecksBackendsUntilAnEmptyLineOrTheEndOfInput()
     {
       TestFrontend frontend = new TestFrontend();
       Console.SetIn(mTyped);
@@ -38,6 +38,13 @@ namespace Codice.Frontend.Tests
       mTyped.Lines.Add(string.Empty);
       Assert.True(console.Join(30000));
       Assert.True(kept.WaitForExit(30000));
+
+      Console.SetIn(new StringReader("backends\n"));
+      console = new Thread(() => TestFrontend.Call(
+        frontend.Frontend, "LaunchConsole", new FrontendRunner(null, server => { })));
+      console.IsBackground = true;
+      console.Start();
+      Assert.True(console.Join(30000));
     }
 
     [Fact]

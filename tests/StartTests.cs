@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 
 using Codice.CM.Common;
@@ -72,13 +73,12 @@ namespace Codice.Frontend.Tests
 
       string english = Localization.GetString("INVALID_PORT_FORMAT");
       Localization.Init(conf.GetLanguage());
-      StringWriter output = new StringWriter();
-      Console.SetOut(output);
 
-      Assert.Equal(-1L,
-        TestFrontend.Call(new PlasticFrontend(), "GetPortFromArgument", "80a"));
-      Assert.Contains("puerto", output.ToString());
-      Assert.DoesNotContain(english, output.ToString());
+      Exception error = Assert.Throws<TargetInvocationException>(() => TestFrontend.Call(
+        new PlasticFrontend(), "GetPortFromArgument", "80a")).InnerException;
+      Assert.IsType<CmException>(error);
+      Assert.Contains("puerto", error.Message);
+      Assert.DoesNotContain(english, error.Message);
 
       Localization.Init(string.Empty);
       ServerConf.SetConfigFiles(new ConfigFiles());
