@@ -65,6 +65,11 @@ namespace Codice.CM.SocketPass
         data.Free();
       }
 
+      // Mono shuts a socket down for reading when it closes it, which would end the connection
+      // just passed too: the descriptor is pointed at /dev/null first, so only that is closed.
+      int devNull = Syscall.open("/dev/null", OpenFlags.O_RDWR);
+      Syscall.dup2(devNull, client.Handle.ToInt32());
+      Syscall.close(devNull);
       client.Close();
     }
 

@@ -53,7 +53,8 @@ namespace Codice.Frontend.Tests
     }
 
     /// <summary>
-    /// Sends a line to the frontend's client port once it listens, and returns the answer.
+    /// Sends a line to the frontend's client port once it listens, half a second after it
+    /// connects, and returns the answer.
     /// </summary>
     internal string Ask(string line)
     {
@@ -65,6 +66,7 @@ namespace Codice.Frontend.Tests
       using (StreamReader reader = new StreamReader(client.GetStream()))
       {
         StreamWriter writer = new StreamWriter(client.GetStream());
+        Thread.Sleep(500);
         writer.WriteLine(line);
         writer.Flush();
         return reader.ReadLine();
