@@ -170,8 +170,7 @@ namespace Codice.Frontend
     {
       try
       {
-        bool areConfigured = ServerConf.Get().AreLanguageAndUsersConfigured;
-        if (!areConfigured)
+        if (!ServerConf.Get().AreLanguageAndUsersConfigured)
         {
           Console.WriteLine(Localization.GetString("SERVER_NOT_CONFIGURED_CONSOLE"));
           return;
@@ -285,13 +284,13 @@ namespace Codice.Frontend
     /* STARTUP */
     void Startup(PlasticFrontend server)
     {
-      Thread loop01 = new Thread(new ThreadStart(server.MonitorBackends));
-      loop01.IsBackground = true;
-      loop01.Start();
+      Thread monitorThread = new Thread(new ThreadStart(server.MonitorBackends));
+      monitorThread.IsBackground = true;
+      monitorThread.Start();
 
-      Thread loop02 = new Thread(new ThreadStart(server.ManageClients));
-      loop02.IsBackground = true;
-      loop02.Start();
+      Thread clientsThread = new Thread(new ThreadStart(server.ManageClients));
+      clientsThread.IsBackground = true;
+      clientsThread.Start();
 
       PlasticFrontendServer remotingServer = SetupRemoting();
       remotingServer.ReceivedRegister +=
