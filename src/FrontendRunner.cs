@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Reflection;
-using System.Runtime.Remoting;
 using Codice.CM.Server;
 using log4net;
 
@@ -13,7 +12,7 @@ namespace Codice.Frontend
   /// Starts the frontend services through the supplied handler and stops every backend worker on
   /// clean-up.
   /// </summary>
-  internal class FrontendRunner : Codice.CM.Server.ISystemRunner
+  internal class FrontendRunner : ISystemRunner
   {
     private PlasticFrontend mFrontend = null;
     FrontendRunnerHandler mRun = null;
@@ -57,8 +56,7 @@ namespace Codice.Frontend
 
     private void InitServicesThread(object param)
     {
-        PlasticFrontend frontend = (PlasticFrontend)param;
-        mRun(frontend);
+        mRun((PlasticFrontend)param);
     }
 
     public void CleanUp()
