@@ -205,8 +205,7 @@ namespace Codice.Frontend
 
         // Quitting and DontUse backends are not counted, so a replacement can register while the
         // bloated one is still alive.
-        int spawned = BackendCount();
-        if (spawned >= mMaxBackends)
+        if (BackendCount() >= mMaxBackends)
         {
           if (logger != null)
             logger.InfoFormat("Got new backend on {0}, but there are already enough running.  Telling it to die.", pid);
@@ -273,8 +272,7 @@ namespace Codice.Frontend
 
           try
           {
-            bool ready = backend.BackendServer.CheckReady();
-            if (ready)
+            if (backend.BackendServer.CheckReady())
             {
               return backend.BackendServer;
             }
